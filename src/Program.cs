@@ -108,6 +108,8 @@ namespace OpenVPNInstallation
 
                                 resultText = taskText.Result;
                                 resultError = taskError.Result;
+                                if (exitcode != 0)
+                                    throw new Exception("Service install exited with code " + exitcode + ". " + resultError);
                             }
 
                         }
@@ -120,6 +122,8 @@ namespace OpenVPNInstallation
 
                 catch (Exception exc)
                 {
+                    Console.Error.WriteLine(exc.Message);
+                    Environment.ExitCode = 1;
                 }
                 #region AssignAccessrightsToOVpnServ
                 try
@@ -248,11 +252,13 @@ namespace OpenVPNInstallation
                         sub2.SetValue("priority", "NORMAL_PRIORITY_CLASS");
                         sub2.SetValue("service_only", "1");
                         sub2.Close();
+                        hlcmSioft.Close();
 
                     }
-                    catch
+                    catch (Exception exc)
                     {
-
+                        Console.Error.WriteLine(exc.Message);
+                        Environment.ExitCode = 1;
                     }
                 }
                 else
@@ -292,11 +298,13 @@ namespace OpenVPNInstallation
                         sub2.SetValue("priority", "NORMAL_PRIORITY_CLASS");
                         sub2.SetValue("service_only", "1");
                         sub2.Close();
+                        hlcmSsoft.Close();
 
                     }
-                    catch
+                    catch (Exception exc)
                     {
-
+                        Console.Error.WriteLine(exc.Message);
+                        Environment.ExitCode = 1;
                     }
                 }
             }

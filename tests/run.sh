@@ -11,11 +11,18 @@ expect() { # expect <what> <command...>: the test fails, saying <what>, unless t
     what=$1; shift
     "$@" || { echo "  expected $what"; return 1; }
 }
+fails() { # fails <what> <command...>: the test fails, saying <what>, unless the command fails (its output dropped)
+    what=$1; shift
+    ! "$@" >/dev/null 2>&1 || { echo "  expected $what"; return 1; }
+}
 value() { # the value <name> of HKLM\SOFTWARE\Wow6432Node\OpenVPN, from Mono's values.xml
     sed -n "/<value name=\"$1\"/{n;s/.*>\(.*\)<\/value>/\1/p;}" "$hklm/software/wow6432node/openvpn/values.xml"
 }
 
-test_install() { # with a leftover SOFTWARE\OpenVPN key, installed twice as an upgrade does
+test_install() { # with a leftover SOFTWARE\OpenVPN key, installed twice as an upgrade does; a failed step exits non-zero
+    mkdir -p "$tmp/broken" && cp -R stubs/bin "$tmp/broken/" && : > "$tmp/broken/services" &&
+    fails 'a failed service install reported' ./run.sh "-install,$tmp/broken,$config" &&
+    fails 'a missing config folder reported' ./run.sh "-install,$vpn" &&
     mkdir -p "$hklm/software/openvpn" &&
     ./run.sh "-install,$vpn,$config" >/dev/null && ./run.sh "-install,$vpn,$config" >"$tmp/out" &&
     expect 'the old SOFTWARE\OpenVPN key gone' [ ! -d "$hklm/software/openvpn" ] &&
