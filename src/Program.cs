@@ -200,19 +200,19 @@ namespace OpenVPNInstallation
                     {
                         try
                         {
-                            var softDeleteVersionSub1 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\OpenVPN", true);
+                            var oldKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\OpenVPN", true);
 
-                            if (softDeleteVersionSub1 != null)
+                            if (oldKey != null)
                             {
-                                var hkcuSoftSub2 = Registry.LocalMachine.OpenSubKey("SOFTWARE", true);
-                                hkcuSoftSub2.DeleteSubKeyTree("OpenVPN");
-                                hkcuSoftSub2.Close();
+                                var softwareKey = Registry.LocalMachine.OpenSubKey("SOFTWARE", true);
+                                softwareKey.DeleteSubKeyTree("OpenVPN");
+                                softwareKey.Close();
                             }
                             else
                             {
 
                             }
-                            softDeleteVersionSub1.Close();
+                            oldKey.Close();
 
 
                         }
@@ -222,14 +222,14 @@ namespace OpenVPNInstallation
 
                         try
                         {
-                            var getSub1 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\OpenVPN", true);
-                            if (getSub1 != null)
+                            var oldWow6432NodeKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\OpenVPN", true);
+                            if (oldWow6432NodeKey != null)
                             {
-                                var hlcmSoftSub2 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node", true);
-                                hlcmSoftSub2.DeleteSubKeyTree("OpenVPN");
-                                hlcmSoftSub2.Close();
+                                var wow6432NodeKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node", true);
+                                wow6432NodeKey.DeleteSubKeyTree("OpenVPN");
+                                wow6432NodeKey.Close();
                             }
-                            getSub1.Close();
+                            oldWow6432NodeKey.Close();
                         }
                         catch
                         {
@@ -240,19 +240,19 @@ namespace OpenVPNInstallation
                         string o = Path.Combine(c, "ovpn");
                         string e = Path.Combine(d, "bin\\openvpn.exe");
                         string l = Path.Combine(c, "log");
-                        var hlcmSioft = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node", true);
-                        RegistryKey sub2 = hlcmSioft.CreateSubKey("OpenVPN");
-                        sub2.SetValue("allow_edit", "1");
-                        sub2.SetValue("allow_password", "1");
-                        sub2.SetValue("config_dir", o);
-                        sub2.SetValue("config_ext", "ovpn");
-                        sub2.SetValue("exe_path", e);
-                        sub2.SetValue("log_append", "1");
-                        sub2.SetValue("log_dir", l);
-                        sub2.SetValue("priority", "NORMAL_PRIORITY_CLASS");
-                        sub2.SetValue("service_only", "1");
-                        sub2.Close();
-                        hlcmSioft.Close();
+                        var parentKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node", true);
+                        RegistryKey openVpnKey = parentKey.CreateSubKey("OpenVPN");
+                        openVpnKey.SetValue("allow_edit", "1");
+                        openVpnKey.SetValue("allow_password", "1");
+                        openVpnKey.SetValue("config_dir", o);
+                        openVpnKey.SetValue("config_ext", "ovpn");
+                        openVpnKey.SetValue("exe_path", e);
+                        openVpnKey.SetValue("log_append", "1");
+                        openVpnKey.SetValue("log_dir", l);
+                        openVpnKey.SetValue("priority", "NORMAL_PRIORITY_CLASS");
+                        openVpnKey.SetValue("service_only", "1");
+                        openVpnKey.Close();
+                        parentKey.Close();
 
                     }
                     catch (Exception exc)
@@ -267,14 +267,14 @@ namespace OpenVPNInstallation
                     {
                         try
                         {
-                            var softDeleteVersionSub1Ia32 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\OpenVPN", true);
-                            if (softDeleteVersionSub1Ia32 != null)
+                            var oldKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\OpenVPN", true);
+                            if (oldKey != null)
                             {
-                                var hkcuSoftSubIa32 = Registry.LocalMachine.OpenSubKey("SOFTWARE", true);
-                                hkcuSoftSubIa32.DeleteSubKeyTree("OpenVPN");
-                                hkcuSoftSubIa32.Close();
+                                var softwareKey = Registry.LocalMachine.OpenSubKey("SOFTWARE", true);
+                                softwareKey.DeleteSubKeyTree("OpenVPN");
+                                softwareKey.Close();
                             }
-                            softDeleteVersionSub1Ia32.Close();
+                            oldKey.Close();
 
                         }
                         catch
@@ -286,19 +286,19 @@ namespace OpenVPNInstallation
                         string o = Path.Combine(c, "ovpn");
                         string e = Path.Combine(d, "bin\\openvpn.exe");
                         string l = Path.Combine(c, "log");
-                        var hlcmSsoft = Registry.LocalMachine.OpenSubKey("SOFTWARE", true);
-                        RegistryKey sub2 = hlcmSsoft.CreateSubKey("OpenVPN");
-                        sub2.SetValue("allow_edit", "1");
-                        sub2.SetValue("allow_password", "1");
-                        sub2.SetValue("config_dir", o);
-                        sub2.SetValue("config_ext", "ovpn");
-                        sub2.SetValue("exe_path", e);
-                        sub2.SetValue("log_append", "1");
-                        sub2.SetValue("log_dir", l);
-                        sub2.SetValue("priority", "NORMAL_PRIORITY_CLASS");
-                        sub2.SetValue("service_only", "1");
-                        sub2.Close();
-                        hlcmSsoft.Close();
+                        var parentKey = Registry.LocalMachine.OpenSubKey("SOFTWARE", true);
+                        RegistryKey openVpnKey = parentKey.CreateSubKey("OpenVPN");
+                        openVpnKey.SetValue("allow_edit", "1");
+                        openVpnKey.SetValue("allow_password", "1");
+                        openVpnKey.SetValue("config_dir", o);
+                        openVpnKey.SetValue("config_ext", "ovpn");
+                        openVpnKey.SetValue("exe_path", e);
+                        openVpnKey.SetValue("log_append", "1");
+                        openVpnKey.SetValue("log_dir", l);
+                        openVpnKey.SetValue("priority", "NORMAL_PRIORITY_CLASS");
+                        openVpnKey.SetValue("service_only", "1");
+                        openVpnKey.Close();
+                        parentKey.Close();
 
                     }
                     catch (Exception exc)
@@ -372,19 +372,19 @@ namespace OpenVPNInstallation
                     {
                         try
                         {
-                            var softDeleteVersionSub1 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\OpenVPN", true);
+                            var oldKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\OpenVPN", true);
 
-                            if (softDeleteVersionSub1 != null)
+                            if (oldKey != null)
                             {
-                                var hkcuSoftSub2 = Registry.LocalMachine.OpenSubKey("SOFTWARE", true);
-                                hkcuSoftSub2.DeleteSubKeyTree("OpenVPN");
-                                hkcuSoftSub2.Close();
+                                var softwareKey = Registry.LocalMachine.OpenSubKey("SOFTWARE", true);
+                                softwareKey.DeleteSubKeyTree("OpenVPN");
+                                softwareKey.Close();
                             }
                             else
                             {
 
                             }
-                            softDeleteVersionSub1.Close();
+                            oldKey.Close();
 
 
                         }
@@ -394,14 +394,14 @@ namespace OpenVPNInstallation
 
                         try
                         {
-                            var getSub1 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\OpenVPN", true);
-                            if (getSub1 != null)
+                            var oldWow6432NodeKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\OpenVPN", true);
+                            if (oldWow6432NodeKey != null)
                             {
-                                var hlcmSoftSub2 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node", true);
-                                hlcmSoftSub2.DeleteSubKeyTree("OpenVPN");
-                                hlcmSoftSub2.Close();
+                                var wow6432NodeKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node", true);
+                                wow6432NodeKey.DeleteSubKeyTree("OpenVPN");
+                                wow6432NodeKey.Close();
                             }
-                            getSub1.Close();
+                            oldWow6432NodeKey.Close();
                         }
                         catch
                         {
@@ -419,14 +419,14 @@ namespace OpenVPNInstallation
                     {
                         try
                         {
-                            var softDeleteVersionSub1Ia32 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\OpenVPN", true);
-                            if (softDeleteVersionSub1Ia32 != null)
+                            var oldKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\OpenVPN", true);
+                            if (oldKey != null)
                             {
-                                var hkcuSoftSubIa32 = Registry.LocalMachine.OpenSubKey("SOFTWARE", true);
-                                hkcuSoftSubIa32.DeleteSubKeyTree("OpenVPN");
-                                hkcuSoftSubIa32.Close();
+                                var softwareKey = Registry.LocalMachine.OpenSubKey("SOFTWARE", true);
+                                softwareKey.DeleteSubKeyTree("OpenVPN");
+                                softwareKey.Close();
                             }
-                            softDeleteVersionSub1Ia32.Close();
+                            oldKey.Close();
 
                         }
                         catch
