@@ -8,9 +8,9 @@ namespace OpenVPNInstallation
 {
     class Program
     {
-        static void Main(string[] _args)
+        static void Main(string[] args)
         {
-            var param = _args[0].Split(',');
+            var param = args[0].Split(',');
 
             if (param[0] == "-install")
             {
@@ -18,8 +18,8 @@ namespace OpenVPNInstallation
                 {
 
                     int exitcode = -1;
-                    string d = param[1];
-                    string p = Path.Combine(d, "bin\\openvpnserv.exe");
+                    string openVpnFolder = param[1];
+                    string programPath = Path.Combine(openVpnFolder, "bin\\openvpnserv.exe");
                     string resultText = string.Empty;
                     string resultError = string.Empty;
                     using (Process process = new Process())
@@ -30,7 +30,7 @@ namespace OpenVPNInstallation
                             process.StartInfo.CreateNoWindow = true;
                             process.StartInfo.RedirectStandardError = true;
                             process.StartInfo.RedirectStandardOutput = true;
-                            process.StartInfo.FileName = p;
+                            process.StartInfo.FileName = programPath;
                             process.StartInfo.Arguments = "-remove";
                             process.Start();
                             var processTask = Task.Factory.StartNew(() => process.WaitForExit(1000));
@@ -72,8 +72,8 @@ namespace OpenVPNInstallation
                 {
 
                     int exitcode = -1;
-                    string d = param[1];
-                    string p = Path.Combine(d, "bin\\openvpnserv.exe");
+                    string openVpnFolder = param[1];
+                    string programPath = Path.Combine(openVpnFolder, "bin\\openvpnserv.exe");
                     string resultText = string.Empty;
                     string resultError = string.Empty;
                     using (Process process = new Process())
@@ -84,7 +84,7 @@ namespace OpenVPNInstallation
                             process.StartInfo.CreateNoWindow = true;
                             process.StartInfo.RedirectStandardError = true;
                             process.StartInfo.RedirectStandardOutput = true;
-                            process.StartInfo.FileName = p;
+                            process.StartInfo.FileName = programPath;
                             process.StartInfo.Arguments = "-install";
                             process.Start();
                             var processTask = Task.Factory.StartNew(() => process.WaitForExit(1000));
@@ -129,8 +129,8 @@ namespace OpenVPNInstallation
                 try
                 {
                     int exitcode = -1;
-                    string d = param[1];
-                    string p = Path.Combine(d, "bin\\subinacl.exe");
+                    string openVpnFolder = param[1];
+                    string programPath = Path.Combine(openVpnFolder, "bin\\subinacl.exe");
                     string resultText = string.Empty;
                     string resultError = string.Empty;
                     try
@@ -153,7 +153,7 @@ namespace OpenVPNInstallation
                             process.StartInfo.CreateNoWindow = true;
                             process.StartInfo.RedirectStandardError = true;
                             process.StartInfo.RedirectStandardOutput = true;
-                            process.StartInfo.FileName = p;
+                            process.StartInfo.FileName = programPath;
                             process.StartInfo.Arguments = arguments;
                             process.Start();
                             var processTask = Task.Factory.StartNew(() => process.WaitForExit(1000));
@@ -235,20 +235,20 @@ namespace OpenVPNInstallation
                         {
                         }
 
-                        string c = param[2];
-                        string d = param[1];
-                        string o = Path.Combine(c, "ovpn");
-                        string e = Path.Combine(d, "bin\\openvpn.exe");
-                        string l = Path.Combine(c, "log");
+                        string configFolder = param[2];
+                        string openVpnFolder = param[1];
+                        string configDir = Path.Combine(configFolder, "ovpn");
+                        string exePath = Path.Combine(openVpnFolder, "bin\\openvpn.exe");
+                        string logDir = Path.Combine(configFolder, "log");
                         var parentKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node", true);
                         RegistryKey openVpnKey = parentKey.CreateSubKey("OpenVPN");
                         openVpnKey.SetValue("allow_edit", "1");
                         openVpnKey.SetValue("allow_password", "1");
-                        openVpnKey.SetValue("config_dir", o);
+                        openVpnKey.SetValue("config_dir", configDir);
                         openVpnKey.SetValue("config_ext", "ovpn");
-                        openVpnKey.SetValue("exe_path", e);
+                        openVpnKey.SetValue("exe_path", exePath);
                         openVpnKey.SetValue("log_append", "1");
-                        openVpnKey.SetValue("log_dir", l);
+                        openVpnKey.SetValue("log_dir", logDir);
                         openVpnKey.SetValue("priority", "NORMAL_PRIORITY_CLASS");
                         openVpnKey.SetValue("service_only", "1");
                         openVpnKey.Close();
@@ -281,20 +281,20 @@ namespace OpenVPNInstallation
                         {
                         }
 
-                        string c = param[2];
-                        string d = param[1];
-                        string o = Path.Combine(c, "ovpn");
-                        string e = Path.Combine(d, "bin\\openvpn.exe");
-                        string l = Path.Combine(c, "log");
+                        string configFolder = param[2];
+                        string openVpnFolder = param[1];
+                        string configDir = Path.Combine(configFolder, "ovpn");
+                        string exePath = Path.Combine(openVpnFolder, "bin\\openvpn.exe");
+                        string logDir = Path.Combine(configFolder, "log");
                         var parentKey = Registry.LocalMachine.OpenSubKey("SOFTWARE", true);
                         RegistryKey openVpnKey = parentKey.CreateSubKey("OpenVPN");
                         openVpnKey.SetValue("allow_edit", "1");
                         openVpnKey.SetValue("allow_password", "1");
-                        openVpnKey.SetValue("config_dir", o);
+                        openVpnKey.SetValue("config_dir", configDir);
                         openVpnKey.SetValue("config_ext", "ovpn");
-                        openVpnKey.SetValue("exe_path", e);
+                        openVpnKey.SetValue("exe_path", exePath);
                         openVpnKey.SetValue("log_append", "1");
-                        openVpnKey.SetValue("log_dir", l);
+                        openVpnKey.SetValue("log_dir", logDir);
                         openVpnKey.SetValue("priority", "NORMAL_PRIORITY_CLASS");
                         openVpnKey.SetValue("service_only", "1");
                         openVpnKey.Close();
@@ -315,8 +315,8 @@ namespace OpenVPNInstallation
                 {
 
                     int exitcode = -1;
-                    string d = param[1];
-                    string p = Path.Combine(d, "bin\\openvpnserv.exe");
+                    string openVpnFolder = param[1];
+                    string programPath = Path.Combine(openVpnFolder, "bin\\openvpnserv.exe");
                     string resultText = string.Empty;
                     string resultError = string.Empty;
                     using (Process process = new Process())
@@ -327,7 +327,7 @@ namespace OpenVPNInstallation
                             process.StartInfo.CreateNoWindow = true;
                             process.StartInfo.RedirectStandardError = true;
                             process.StartInfo.RedirectStandardOutput = true;
-                            process.StartInfo.FileName = p;
+                            process.StartInfo.FileName = programPath;
                             process.StartInfo.Arguments = "-remove";
                             process.Start();
                             var processTask = Task.Factory.StartNew(() => process.WaitForExit(1000));
