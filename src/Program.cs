@@ -133,13 +133,6 @@ namespace OpenVPNInstallation
                     string programPath = Path.Combine(openVpnFolder, "bin\\subinacl.exe");
                     string resultText = string.Empty;
                     string resultError = string.Empty;
-                    try
-                    {
-                        string wFile = string.Empty;
-                    }
-                    catch
-                    {
-                    }
                     string arguments = "/SERVICE \"OpenVPNService\" /GRANT=everyone=RTO";
                     Console.WriteLine("-----------------");
                     Console.WriteLine(arguments);
@@ -445,8 +438,7 @@ namespace OpenVPNInstallation
 
         static string ReadStream(Object streamReader)
         {
-            var resultReader = ((StreamReader)streamReader).ReadToEnd();
-            return resultReader;
+            return ((StreamReader)streamReader).ReadToEnd();
         }
     }
 }
